@@ -71,7 +71,7 @@ namespace Assinatura_XML.Tests
         public void VerificarXML_FailsOnChangedContentAndNullDocument()
         {
             XmlDocument signed = Sign(2, out _);
-            signed.GetElementsByTagName("cbc:PayableAmount")[0].InnerText = "1.00";
+            signed.GetElementsByTagName("cbc:ID")[0].InnerText = "F001-2";
 
             Assert.False(Program.VerificarXML(signed, Pfx, Password));
             ArgumentException error = Assert.Throws<ArgumentException>(() => Program.VerificarXML(null, Pfx, Password));
