@@ -11,19 +11,19 @@ namespace XmlSignatureExample
     {
         static void Main(string[] args)
         {
-            byte[] pfx = System.IO.File.ReadAllBytes(args[3].ToString());
-            string pfxPassword = args[4].ToString();
+            byte[] pfx = System.IO.File.ReadAllBytes(args[3]);
+            string pfxPassword = args[4];
             XmlDocument xmlDoc = new XmlDocument { PreserveWhitespace = true };
-            xmlDoc.Load(args[0].ToString());
+            xmlDoc.Load(args[0]);
             XmlElement signature = GenerateXmlSignature(xmlDoc, pfx, pfxPassword);
             XmlNamespaceManager ns = new XmlNamespaceManager(xmlDoc.NameTable);
             ns.AddNamespace("ext", "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2");
-            XmlNode node = xmlDoc.SelectSingleNode("//ext:UBLExtensions/ext:UBLExtension[" + args[2].ToString() + "]/ext:ExtensionContent", ns);
+            XmlNode node = xmlDoc.SelectSingleNode("//ext:UBLExtensions/ext:UBLExtension[" + args[2] + "]/ext:ExtensionContent", ns);
             if (node != null)
                 node.AppendChild(xmlDoc.ImportNode(signature, true));
             else
                 Console.WriteLine("Nodo inexistente.");
-            xmlDoc.Save(args[1].ToString());
+            xmlDoc.Save(args[1]);
         }
 
         public static XmlElement GenerateXmlSignature(XmlDocument originalXmlDocument, byte[] pfx, string pfxPassword)
